@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace DALVOLIO.Tests
@@ -215,6 +216,28 @@ namespace DALVOLIO.Tests
             Assert.True(arduino.CheckBoard());
             arduino.LCDline2("again");
             Assert.Equal("5again", board.NextLine());
+        }
+
+        [Fact]
+        public void DetectArduinoPort_FirstMatchingDeviceElseComPort()
+        {
+            string list = Path.GetTempFileName();
+            try
+            {
+                Environment.SetEnvironmentVariable("PNP_ENTITIES", list);
+                var arduino = new Arduino { ComPort = "COM9" };
+                File.WriteAllLines(list, new[] { "HID Keyboard Device", "USB-SERIAL CH340 (COM3)", "Arduino Uno (COM4)" });
+                Assert.Equal("COM3", arduino.DetectArduinoPort());
+                File.WriteAllLines(list, new[] { "Arduino Uno (/dev/ttyACM0)" });
+                Assert.Equal("/dev/ttyACM0", arduino.DetectArduinoPort());
+                File.WriteAllLines(list, new[] { "HID Keyboard Device" });
+                Assert.Equal("COM9", arduino.DetectArduinoPort());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PNP_ENTITIES", null);
+                File.Delete(list);
+            }
         }
     }
 }
