@@ -16,6 +16,7 @@ namespace DALVOLIO
     public class Arduino
     {
         public string ComPort = "";
+        public string ThingSpeakServer = "https://api.thingspeak.com/";
         SerialPort port;
         /// <summary>
         /// Last line received from the board. Every reader below parses this one snapshot, so
@@ -844,7 +845,7 @@ namespace DALVOLIO
             // method is async void, the caller cannot await it, and any exception from the web
             // request escapes it.
             await Task.Delay(1);
-            string server = "https://api.thingspeak.com/";
+            string server = ThingSpeakServer;
             WebClient webclient = new WebClient();
             // Field values and the key are concatenated into the query string without encoding, so
             // they must already be URL-safe.

@@ -239,5 +239,17 @@ namespace DALVOLIO.Tests
                 File.Delete(list);
             }
         }
+
+        [Fact]
+        public void Send2ThingSpeak_AddsEntriesToTheKeysChannel()
+        {
+            using var thingSpeak = new Stub("thingspeak.py", "0");
+            var arduino = new Arduino { ThingSpeakServer = thingSpeak.Address };
+            arduino.send2ThingSpeak("KEY", "1", "2", "3", "4", "5", "6", "7", "8");
+            arduino.send2ThingSpeak("KEY", "1", "2", "3", "4", "5", "6", "7", "8");
+            const string fields = " api_key=KEY field1=1 field2=2 field3=3 field4=4 field5=5 field6=6 field7=7 field8=8";
+            Assert.Equal("entry 1" + fields, thingSpeak.NextLine());
+            Assert.Equal("entry 2" + fields, thingSpeak.NextLine());
+        }
     }
 }
