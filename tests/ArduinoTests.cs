@@ -11,7 +11,7 @@ namespace DALVOLIO.Tests
     {
         const string Line = "A1B0C1D0E512@F300$G100%H1023#P25&Q40*R22!";
 
-        /// <summary>Starts a board on the given status line and connects to it.</summary>
+        /// <summary>Starts a board on the given status line, connects to it and sees the wake-up line.</summary>
         static Stub Board(out Arduino arduino, string line = Line)
         {
             var board = new Stub("board.py", line);
@@ -24,10 +24,7 @@ namespace DALVOLIO.Tests
         [Fact]
         public void Connect_SendsWakeUpAndKeepsFirstStatusLine()
         {
-            using var board = new Stub("board.py", Line);
-            var arduino = new Arduino();
-            arduino.Connect(board.Address);
-            Assert.Equal("", board.NextLine());
+            using var board = Board(out Arduino arduino);
             Assert.Equal("512", arduino.A0value());
             Assert.Equal("22", arduino.Temperature());
         }
