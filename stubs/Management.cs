@@ -21,11 +21,12 @@ namespace System.Management
             string list = Environment.GetEnvironmentVariable("PNP_ENTITIES");
             if (File.Exists(list))
             {
-                foreach (string caption in File.ReadAllLines(list))
+                foreach (string line in File.ReadAllLines(list))
                 {
-                    if (caption.Trim() != "")
+                    string caption = line.Trim();
+                    if (caption != "")
                     {
-                        devices.Add(new ManagementObject(caption.Trim()));
+                        devices.Add(new ManagementObject(caption));
                     }
                 }
             }

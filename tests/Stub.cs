@@ -20,7 +20,7 @@ namespace DALVOLIO.Tests
         {
             var start = new ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, script));
-            if (argument != null) start.ArgumentList.Add(argument);
+            start.ArgumentList.Add(argument);
             process = Process.Start(start);
             process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.BeginOutputReadLine();
