@@ -28,11 +28,15 @@ namespace DALVOLIO
         {
             try
             {
+                // A port left open by an earlier Connect is closed first.
+                Disconnect();
                 // 9600 baud, 8 data bits, no parity, one stop bit. The firmware has to use the
                 // same settings.
                 port = new SerialPort(sp, 9600, Parity.None, 8, StopBits.One);
                 port.Open();
-                // The newline is sent first, and ReadLine then blocks until the board returns one
+                // Every read waits at most 5 seconds for a full line, then times out.
+                port.ReadTimeout = 5000;
+                // The newline is sent first, and ReadLine then waits for the board to return one
                 // full line, which becomes the first snapshot.
                 port.Write("\n");
                 // Any failure is swallowed here. Afterwards the port may be unopened or reading
@@ -455,6 +459,7 @@ namespace DALVOLIO
                 if (pin == 6)
                 {
 
+                    pdata = Convert.ToInt32(pdata).ToString();
                     if ((Convert.ToInt32(pdata) >= 0) && (Convert.ToInt32(pdata) <= 9))
                     {
                         port.Write("600" + pdata + Environment.NewLine);
@@ -472,6 +477,7 @@ namespace DALVOLIO
                 if (pin == 9)
                 {
 
+                    pdata = Convert.ToInt32(pdata).ToString();
                     if ((Convert.ToInt32(pdata) >= 0) && (Convert.ToInt32(pdata) <= 9))
                     {
                         port.Write("900" + pdata + Environment.NewLine);
@@ -490,6 +496,7 @@ namespace DALVOLIO
                 if (pin == 10)
                 {
 
+                    pdata = int.Parse(pdata).ToString();
                     if ((int.Parse(pdata) >= 0) && (int.Parse(pdata) <= 9))
                     {
                         port.Write("700" + pdata + Environment.NewLine);
@@ -522,6 +529,7 @@ namespace DALVOLIO
             // "6007".
             try
             {
+                pdata = Convert.ToInt32(pdata).ToString();
                 if ((Convert.ToInt32(pdata) >= 0) && (Convert.ToInt32(pdata) <= 9))
                 {
                     port.Write("600" + pdata + Environment.NewLine);
@@ -546,6 +554,7 @@ namespace DALVOLIO
         {
             try
             {
+                pdata1 = Convert.ToInt32(pdata1).ToString();
                 if ((Convert.ToInt32(pdata1) >= 0) && (Convert.ToInt32(pdata1) <= 9))
                 {
                     port.Write("900" + pdata1 + Environment.NewLine);
@@ -570,6 +579,7 @@ namespace DALVOLIO
             try
             {
                 // This uses the pin 10 encoding with prefix '7', the same as PwmWrite.
+                pdata2 = int.Parse(pdata2).ToString();
                 if ((int.Parse(pdata2) >= 0) && (int.Parse(pdata2) <= 9))
                 {
                     port.Write("700" + pdata2 + Environment.NewLine);
@@ -842,18 +852,24 @@ namespace DALVOLIO
         public async void send2ThingSpeak(string apikey, string data1, string data2, string data3, string data4, string data5, string data6, string data7, string data8)
         {
             // Awaiting the delay lets the caller continue before the upload starts. Because the
-            // method is async void, the caller cannot await it, and any exception from the web
-            // request escapes it.
+            // method is async void, the caller cannot await it, so a failed upload is swallowed.
             await Task.Delay(1);
             string server = ThingSpeakServer;
-            WebClient webclient = new WebClient();
+            using WebClient webclient = new WebClient();
             // Field values and the key are concatenated into the query string without encoding, so
             // they must already be URL-safe.
             string webMethod = "update?api_key="+apikey+"&field1="+ data1 +"&field2="+data2+"&field3="+data3+"&field4="+data4+"&field5="+data5+"&field6="+data6+"&field7="+data7+"&field8="+data8;
             string uri = server + webMethod;
             // The POST body is empty because all data travels in the query string. UploadString
             // blocks the thread that resumed after the delay.
-            webclient.UploadString(uri, "POST", "");
+            try
+            {
+                webclient.UploadString(uri, "POST", "");
+            }
+            catch (Exception)
+            {
+
+            }
         }
 
 

@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DALVOLIO.Tests
@@ -37,6 +42,32 @@ namespace DALVOLIO.Tests
             Assert.Equal("", arduino.DigitalRead(2));
             Assert.Equal("", arduino.AnalogRead(0));
             Assert.Equal("", arduino.Sonar());
+        }
+
+        [DllImport("libc")]
+        static extern int openpty(out int master, out int slave, IntPtr name, IntPtr termios, IntPtr size);
+
+        [DllImport("libc")]
+        static extern IntPtr ptsname(int master);
+
+        [DllImport("libc")]
+        static extern int close(int fd);
+
+        [Fact]
+        public void Connect_ToDeviceThatSendsNoLineReturns()
+        {
+            Assert.Equal(0, openpty(out int master, out int slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero));
+            try
+            {
+                var arduino = new Arduino();
+                Assert.True(Task.Run(() => arduino.Connect(Marshal.PtrToStringAnsi(ptsname(master)))).Wait(15000), "Connect hangs");
+                Assert.Equal("", arduino.Sonar());
+            }
+            finally
+            {
+                close(slave);
+                close(master);
+            }
         }
 
         [Fact]
@@ -247,6 +278,42 @@ namespace DALVOLIO.Tests
             const string fields = " api_key=KEY field1=1 field2=2 field3=3 field4=4 field5=5 field6=6 field7=7 field8=8";
             Assert.Equal("entry 1" + fields, thingSpeak.NextLine());
             Assert.Equal("entry 2" + fields, thingSpeak.NextLine());
+        }
+
+        /// <summary>Runs what send2ThingSpeak posts to it in place and keeps what it throws.</summary>
+        sealed class Uploads : SynchronizationContext
+        {
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+            public Exception Escaped;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); } catch (Exception e) { Escaped = e; }
+            }
+
+            public override void OperationCompleted() => Done.Set();
+        }
+
+        [Fact]
+        public void Send2ThingSpeak_ServerDownThrowsNothing()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var arduino = new Arduino { ThingSpeakServer = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/" };
+            listener.Stop();
+            var uploads = new Uploads();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(uploads);
+            try
+            {
+                arduino.send2ThingSpeak("KEY", "1", "2", "3", "4", "5", "6", "7", "8");
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+            Assert.True(uploads.Done.Wait(15000));
+            Assert.Null(uploads.Escaped);
         }
     }
 }
