@@ -173,8 +173,8 @@ namespace DALVOLIO
         {
             
             // CHECK IF BOARD IS CONNECTED TO CORRECT ARDUIO BOARD WITH FIRMWARE
-            string zaz = port.ReadLine();
-            string pdata = GetStringBetweenCharacters(zaz, 'H', '#');
+            string line = port.ReadLine();
+            string pdata = GetStringBetweenCharacters(line, 'H', '#');
             if (pdata != "")
             {
                 return true;
