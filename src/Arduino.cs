@@ -87,25 +87,21 @@ namespace DALVOLIO
         {
             if (pin == 2)
             {
-                string pdata = GetStringBetweenCharacters(reading, 'A', 'B');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'A', 'B');
             }
             else if (pin == 3)
             {
-                string pdata = GetStringBetweenCharacters(reading, 'B', 'C');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'B', 'C');
             }
             else if (pin == 4)
             {
-                string pdata = GetStringBetweenCharacters(reading, 'C', 'D');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'C', 'D');
             }
             else if (pin == 5)
             {
                 // Pin 5 ends at 'E', and 'E' also opens analog 0, so the two fields share that
                 // marker.
-                string pdata = GetStringBetweenCharacters(reading, 'D', 'E');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'D', 'E');
             }
             else return null;
 
@@ -119,49 +115,41 @@ namespace DALVOLIO
         {
             if (pin == 0)
             {
-                string pdata = GetStringBetweenCharacters(reading, 'E', '@');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'E', '@');
             }
             else if (pin == 1)
             {
-                string pdata = GetStringBetweenCharacters(reading, 'F', '$');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'F', '$');
             }
             else if (pin == 2)
             {
-                string pdata = GetStringBetweenCharacters(reading, 'G', '%');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'G', '%');
             }
             else if (pin == 3)
             {
-                string pdata = GetStringBetweenCharacters(reading, 'H', '#');
-                return pdata;
+                return GetStringBetweenCharacters(reading, 'H', '#');
             }
             else return null;
         }
 
         public string A0value()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'E', '@');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'E', '@');
         }
 
         public string A1value()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'F', '$');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'F', '$');
         }
 
         public string A2value()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'G', '%');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'G', '%');
         }
 
         public string A3value()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'H', '#');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'H', '#');
         }
 
         /// <summary>
@@ -192,44 +180,37 @@ namespace DALVOLIO
         {
             // The sensor fields use the same layout: P…& for sonar, Q…* for humidity and R…! for
             // temperature.
-            string pdata = GetStringBetweenCharacters(reading, 'P', '&');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'P', '&');
         }
 
         public string Humidity()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'Q', '*');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'Q', '*');
         }
 
         public string Temperature()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'R', '!');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'R', '!');
         }
 
         public string DigitalRead_pin2()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'A', 'B');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'A', 'B');
         }
 
         public string DigitalRead_pin3()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'B', 'C');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'B', 'C');
         }
 
         public string DigitalRead_pin4()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'C', 'D');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'C', 'D');
         }
 
         public string DigitalRead_pin5()
         {
-            string pdata = GetStringBetweenCharacters(reading, 'D', 'E');
-            return pdata;
+            return GetStringBetweenCharacters(reading, 'D', 'E');
         }
 
          /// <summary>
@@ -802,7 +783,6 @@ namespace DALVOLIO
         //============================
         public string DetectArduinoPort()
         {
-            var usbDevices = new List<string>();
             List<ManagementObject> usbCollection = new List<System.Management.ManagementObject>();
 
             try
@@ -818,7 +798,7 @@ namespace DALVOLIO
             }
             catch (Exception)
             {
-                usbDevices = new List<string>();
+
             }
             foreach (var device in usbCollection)
             {
@@ -854,12 +834,11 @@ namespace DALVOLIO
             // Awaiting the delay lets the caller continue before the upload starts. Because the
             // method is async void, the caller cannot await it, so a failed upload is swallowed.
             await Task.Delay(1);
-            string server = ThingSpeakServer;
             using WebClient webclient = new WebClient();
             // Field values and the key are concatenated into the query string without encoding, so
             // they must already be URL-safe.
             string webMethod = "update?api_key="+apikey+"&field1="+ data1 +"&field2="+data2+"&field3="+data3+"&field4="+data4+"&field5="+data5+"&field6="+data6+"&field7="+data7+"&field8="+data8;
-            string uri = server + webMethod;
+            string uri = ThingSpeakServer + webMethod;
             // The POST body is empty because all data travels in the query string. UploadString
             // blocks the thread that resumed after the delay.
             try
