@@ -4,6 +4,7 @@ using System.Management;
 using System.Net;
 using System;
 using System.IO.Ports;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace DALVOLIO
@@ -12,7 +13,7 @@ namespace DALVOLIO
     /// AutoDispatch exposes this class to COM clients through late binding only, so public members
     /// are looked up by name at call time.
     /// </summary>
-    [System.Runtime.InteropServices.ClassInterfaceAttribute(System.Runtime.InteropServices.ClassInterfaceType.AutoDispatch)]
+    [ClassInterface(ClassInterfaceType.AutoDispatch)]
     public class Arduino
     {
         public string ComPort = "";
@@ -783,14 +784,14 @@ namespace DALVOLIO
         //============================
         public string DetectArduinoPort()
         {
-            List<ManagementObject> usbCollection = new List<System.Management.ManagementObject>();
+            List<ManagementObject> usbCollection = new List<ManagementObject>();
 
             try
             {
                 // ConfigManagerErrorCode = 0 limits the WMI query to devices Windows reports as
                 // working normally.
                 string qry = "SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0";
-                ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(qry);
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(qry);
                 // If the query fails, usbCollection stays empty and the method falls through to
                 // return ComPort.
                 usbCollection = searcher.Get().Cast<ManagementObject>().ToList();
